@@ -84,7 +84,7 @@ namespace UOLauncher
         // ── private ──────────────────────────────────────────────────────────────
         private async Task<string> FetchRemoteVersionAsync(CancellationToken ct)
         {
-            string raw = await _http.GetStringAsync("https://updates.example/Downloads/version.txt", ct);
+            string raw = await _http.GetStringAsync($"{Config.UpdateBaseUrl}/version.txt", ct);
             return raw.Trim();
         }
 
@@ -103,7 +103,7 @@ namespace UOLauncher
         private async Task DownloadZipAsync(CancellationToken ct)
         {
             using var response = await _http.GetAsync(
-                "https://updates.example/Downloads/client.zip", HttpCompletionOption.ResponseHeadersRead, ct);
+                $"{Config.UpdateBaseUrl}/client.zip", HttpCompletionOption.ResponseHeadersRead, ct);
             response.EnsureSuccessStatusCode();
 
             long totalBytes = response.Content.Headers.ContentLength ?? -1;
