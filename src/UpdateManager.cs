@@ -246,7 +246,7 @@ namespace UOLauncher
             => LogMessage?.Invoke($"[{DateTime.Now:HH:mm:ss}] {msg}");
 
         private void SetProgress(int pct)
-            => ProgressChanged?.Invoke(Math.Clamp(pct, 0, 100));
+            => ProgressChanged?.Invoke(Math.Clamp(pct, -1, 100));
 
         private void SetStatus(string msg)
             => StatusChanged?.Invoke(msg);
